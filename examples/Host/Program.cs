@@ -57,9 +57,10 @@ namespace Host
             Frames(2);
             Show("statistics window opened on achievements", ui);
             Button toggle = ui.statWindow.achievementPanelUI.GetComponentsInChildren<Button>(true).Single(b => b.name == "ModAchievementToggle");
+            string label = toggle.GetComponentInChildren<Text>().text;
             toggle.onClick.Invoke();
             Frames(2);
-            Show("\"" + toggle.GetComponentInChildren<Text>().text + "\" shown after clicking the toggle", ui);
+            Show("clicked the toggle \"" + label + "\"", ui);
             UIVariousPopupCard newest = PopupCards(ui).FirstOrDefault();
             if (newest == null) Console.WriteLine("(no popup card to click this run)");
             else
