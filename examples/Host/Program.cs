@@ -56,7 +56,7 @@ namespace Host
             ui.statWindow.OnTabButtonClick(5);
             Frames(2);
             Show("statistics window opened on achievements", ui);
-            Button toggle = ui.statWindow.achievementPanelUI.GetComponentsInChildren<Button>(true).Single(b => b.name == "ModAchievementToggle");
+            Button toggle = Toggle(ui.statWindow.achievementPanelUI);
             string label = toggle.GetComponentInChildren<Text>().text;
             toggle.onClick.Invoke();
             Frames(2);
@@ -90,6 +90,10 @@ namespace Host
         private static UIVariousPopupCard[] PopupCards(UIGame ui) =>
             ui.variousPopupGroup.GetComponentsInChildren<UIVariousPopupCard>().OrderByDescending(c => c.rectTrans.anchoredPosition.y).ToArray();
 
+        /// <summary>The plug-in's "Mod Achievements" toggle on the panel.</summary>
+        private static Button Toggle(UIAchievementPanel panel) =>
+            panel.GetComponentsInChildren<Button>(true).Single(b => b.name == "ModAchievementToggle");
+
         private static void Show(string step, UIGame ui)
         {
             Console.WriteLine("== " + step);
@@ -97,7 +101,7 @@ namespace Host
                 Console.WriteLine("popup card: " + card.titleText.text + " | " + card.contentText.text + " | icon " + card.iconImage.sprite.texture.width + " px");
             UIAchievementPanel panel = ui.statWindow.achievementPanelUI;
             if (!panel.gameObject.activeInHierarchy) return;
-            Console.WriteLine("toggle: " + panel.GetComponentsInChildren<Button>(true).Single(b => b.name == "ModAchievementToggle").GetComponentInChildren<Text>().text);
+            Console.WriteLine("toggle: " + Toggle(panel).GetComponentInChildren<Text>().text);
             foreach (UIAchievementEntry card in panel.scrollViewConent.GetComponentsInChildren<UIAchievementEntry>())
             {
                 RectTransform box = (RectTransform)card.selfRect.parent;
