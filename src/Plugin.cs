@@ -2,8 +2,6 @@ using System;
 using BepInEx;
 using BepInEx.Logging;
 using CatAPI;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace CustomAchievements
 {
