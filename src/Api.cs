@@ -133,7 +133,7 @@ namespace CustomAchievements
 
         internal Achievement(AchRecord rec) { this.rec = rec; }
 
-        /// <summary>"github.com/&lt;owner&gt;/&lt;repo&gt;/&lt;key&gt;".</summary>
+        /// <summary>"github.com/&lt;owner&gt;/&lt;repo&gt;#&lt;key&gt;".</summary>
         public string Id => rec.FullId;
 
         public long Target => rec.Target;

@@ -5,7 +5,7 @@ namespace CustomAchievements
     /// <summary>A mod that registers achievements, with the achievements it holds.</summary>
     internal sealed class ModRecord
     {
-        internal string Id;            // registering mod's plugin guid
+        internal string Id;            // "github.com/<owner>/<repo>", from the mod's repository URL
         internal AchText Name;         // display name
         internal bool Installed;       // the registering mod's plugin is running right now
         internal readonly List<AchRecord> Achievements = new List<AchRecord>();
@@ -42,7 +42,7 @@ namespace CustomAchievements
         internal bool Registered;      // false once restored from disk but not re-registered this session
         internal bool AllowSandbox;
 
-        internal string IconRef;       // reference to a game icon
+        internal string IconRef;       // icon reference, in the form of AchIcon.Ref
         internal byte[] IconPng;       // PNG icon bytes
     }
 }
