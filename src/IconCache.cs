@@ -96,8 +96,7 @@ namespace CustomAchievements
                     filterMode = FilterMode.Trilinear,
                     anisoLevel = 4,
                 };
-                var pixels = BleedTransparent(tmp.GetPixels32());
-                tex.SetPixels32(pixels);
+                tex.SetPixels32(BleedTransparent(tmp.GetPixels32()));
                 // makeNoLongerReadable frees the CPU-side pixel copy; the texture cannot be read
                 // back afterwards.
                 tex.Apply(updateMipmaps: true, makeNoLongerReadable: true);
